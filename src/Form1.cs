@@ -302,6 +302,9 @@ namespace SetlistEditor
             _grid.GridColor = BorderColor;
             _grid.Font = BaseFont;
             _grid.AllowUserToAddRows = false;
+            // Rows are deleted through _allRows (DeleteSelectedRows). The grid's own Delete key
+            // handling would drop grid rows that stay in the list.
+            _grid.AllowUserToDeleteRows = false;
             _grid.AllowUserToResizeRows = false;
             _grid.AutoGenerateColumns = false;
             _grid.RowHeadersVisible = true;
@@ -340,6 +343,9 @@ namespace SetlistEditor
                 ForeColor = TextColor,
                 SelectionBackColor = SelectionColor,
                 SelectionForeColor = TextColor,
+                // Mono paints cells with this style's font and, unlike .NET, does not fall back
+                // to the grid's own.
+                Font = BaseFont,
                 Padding = new Padding(6, 4, 6, 4)
             };
 
