@@ -60,8 +60,7 @@ namespace SetlistEditor
             foreach (SetlistRow row in rows)
             {
                 int number = row.IsBackup ? UnfinishedNumber : ++place;
-                text.AppendFormat("{0}\t{1}\t{2}\t{3}", number, row.Tag, row.Song, row.Artist);
-                text.Append(Environment.NewLine);
+                text.AppendFormat("{0}\t{1}\t{2}\t{3}", number, row.Tag, row.Song, row.Artist).AppendLine();
             }
 
             return text.ToString();
