@@ -62,6 +62,8 @@ namespace SetlistEditor
         private static readonly Color AltRowColor = Color.FromArgb(248, 250, 252);
         private static readonly Color SelectionColor = Color.FromArgb(219, 234, 254);
         private static readonly Font BaseFont = new Font("Segoe UI", 9.5f);
+        // Shared by every border paint, so repainting creates no new graphics handles.
+        private static readonly Pen BorderPen = new Pen(BorderColor);
 
         public Form1()
         {
@@ -92,7 +94,7 @@ namespace SetlistEditor
             };
             toolbar.Paint += delegate(object sender, PaintEventArgs e)
             {
-                e.Graphics.DrawLine(new Pen(BorderColor), 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
+                e.Graphics.DrawLine(BorderPen, 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
             };
 
             // Left side: edit actions.
@@ -132,7 +134,7 @@ namespace SetlistEditor
             };
             sourcePanel.Paint += delegate(object sender, PaintEventArgs e)
             {
-                e.Graphics.DrawRectangle(new Pen(BorderColor), 0, 0, sourcePanel.Width - 1, sourcePanel.Height - 1);
+                e.Graphics.DrawRectangle(BorderPen, 0, 0, sourcePanel.Width - 1, sourcePanel.Height - 1);
             };
             _sourceBox.BorderStyle = BorderStyle.None;
             _sourceBox.Dock = DockStyle.Fill;
@@ -182,7 +184,7 @@ namespace SetlistEditor
             };
             searchBox.Paint += delegate(object sender, PaintEventArgs e)
             {
-                e.Graphics.DrawRectangle(new Pen(BorderColor), 0, 0, searchBox.Width - 1, searchBox.Height - 1);
+                e.Graphics.DrawRectangle(BorderPen, 0, 0, searchBox.Width - 1, searchBox.Height - 1);
             };
             _filterBox.BorderStyle = BorderStyle.None;
             _filterBox.Dock = DockStyle.Fill;
@@ -215,7 +217,7 @@ namespace SetlistEditor
             _pathLabel.Text = "";
             _pathLabel.Paint += delegate(object sender, PaintEventArgs e)
             {
-                e.Graphics.DrawLine(new Pen(BorderColor), 0, 0, _pathLabel.Width, 0);
+                e.Graphics.DrawLine(BorderPen, 0, 0, _pathLabel.Width, 0);
             };
 
             KeyPreview = true;
