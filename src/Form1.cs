@@ -626,7 +626,7 @@ namespace SetlistEditor
                     row.Artist = (string)cell.Value ?? "";
                     break;
                 case "Unfinished":
-                    row.IsBackup = cell.Value is bool && (bool)cell.Value;
+                    row.IsUnfinished = cell.Value is bool && (bool)cell.Value;
                     break;
             }
         }
@@ -719,7 +719,7 @@ namespace SetlistEditor
         /// </summary>
         private static SetlistRow CopyRow(SetlistRow row)
         {
-            return new SetlistRow { Tag = row.Tag, Song = row.Song, Artist = row.Artist, IsBackup = row.IsBackup };
+            return new SetlistRow { Tag = row.Tag, Song = row.Song, Artist = row.Artist, IsUnfinished = row.IsUnfinished };
         }
 
         private List<SetlistRow> Snapshot()
@@ -809,7 +809,7 @@ namespace SetlistEditor
                         continue;
                     }
 
-                    int index = _grid.Rows.Add(row.Tag, row.IsBackup, row.Song, row.Artist);
+                    int index = _grid.Rows.Add(row.Tag, row.IsUnfinished, row.Song, row.Artist);
                     _grid.Rows[index].Tag = row;
                 }
             }

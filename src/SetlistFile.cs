@@ -43,7 +43,7 @@ namespace SetlistEditor
                     Tag = fields[1],
                     Song = fields[2],
                     Artist = fields[3],
-                    IsBackup = number == UnfinishedNumber
+                    IsUnfinished = number == UnfinishedNumber
                 });
             }
 
@@ -59,7 +59,7 @@ namespace SetlistEditor
             int place = 0;
             foreach (SetlistRow row in rows)
             {
-                int number = row.IsBackup ? UnfinishedNumber : ++place;
+                int number = row.IsUnfinished ? UnfinishedNumber : ++place;
                 text.AppendFormat("{0}\t{1}\t{2}\t{3}", number, row.Tag, row.Song, row.Artist).AppendLine();
             }
 

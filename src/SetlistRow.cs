@@ -13,9 +13,8 @@ namespace SetlistEditor
         public string Artist { get; set; } = "";
 
         /// <summary>
-        /// Shown as "Unfinished" in the grid: the song stays in the list but has no place in the
-        /// set, so it is written out as 999.
+        /// The song stays in the list but has no place in the set, so it is written out as 999.
         /// </summary>
-        public bool IsBackup { get; set; }
+        public bool IsUnfinished { get; set; }
     }
 }

@@ -24,7 +24,7 @@ namespace SetlistEditor.Tests
             return new List<SetlistRow>
             {
                 new SetlistRow { Tag = "OPEN", Song = "Alpha", Artist = "One" },
-                new SetlistRow { Tag = "", Song = "Beta", Artist = "Two", IsBackup = true },
+                new SetlistRow { Tag = "", Song = "Beta", Artist = "Two", IsUnfinished = true },
                 new SetlistRow { Tag = "END", Song = "Gamma", Artist = "Three" }
             };
         }
@@ -51,8 +51,8 @@ namespace SetlistEditor.Tests
             Assert.Equal(3, loaded.Count);
             Assert.Equal("", loaded[1].Tag);
             Assert.Equal("Beta", loaded[1].Song);
-            Assert.True(loaded[1].IsBackup);
-            Assert.False(loaded[2].IsBackup);
+            Assert.True(loaded[1].IsUnfinished);
+            Assert.False(loaded[2].IsUnfinished);
             Assert.Equal("Three", loaded[2].Artist);
         }
 

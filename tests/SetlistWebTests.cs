@@ -19,8 +19,8 @@ namespace SetlistEditor.Tests
                 Assert.Equal(3, rows.Count);
                 Assert.Equal("Salt & Stone", rows[0].Song);
                 Assert.Equal("OPEN", rows[0].Tag);
-                Assert.True(rows[1].IsBackup);
-                Assert.False(rows[2].IsBackup);
+                Assert.True(rows[1].IsUnfinished);
+                Assert.False(rows[2].IsUnfinished);
                 Assert.Equal("The Lanterns", rows[2].Artist);
             }
         }
